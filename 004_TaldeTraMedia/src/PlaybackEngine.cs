@@ -59,10 +59,10 @@ public sealed class PlaybackEngine : IDisposable
     public bool HasPlayers => _players.Count > 0;
 
     /// <summary>Om der er nogen videoer der bevæger sig lige nu.</summary>
-    public bool IsAnythingMoving => !_paused && _players.Values.Any(p => !p.Settings.Paused && !p.HasEnded && p.State != FrameSourceState.Error);
+    public bool IsAnythingMoving => !_paused && _players.Values.Any(p => !p.Settings.Paused && !p.HasEnded && p.State != FrameSourceState.Failed);
 
     /// <summary>Om alle videoer er færdige – kun relevant når de ikke loopes.</summary>
-    public bool AllFinished => _players.Count > 0 && _players.Values.All(p => p.HasEnded || p.State == FrameSourceState.Error);
+    public bool AllFinished => _players.Count > 0 && _players.Values.All(p => p.HasEnded || p.State == FrameSourceState.Failed);
 
     /// <summary>
     /// Gør videoerne til præcis dem projektet kræver – opretter manglende, fjerner overflødige
@@ -77,7 +77,7 @@ public sealed class PlaybackEngine : IDisposable
 
         var wanted = new HashSet<Guid>();
 
-        foreach (Surface surface in project.EffectiveSurfaces())
+        foreach (Surface surface in project.Surfaces)
         {
             // Skipped surfaces are not added to wanted, so any player they still have is disposed
             // below.
@@ -191,13 +191,13 @@ public sealed class PlaybackEngine : IDisposable
         // Copied because EndTransition removes entries during the loop.
         foreach ((Guid surfaceId, Outgoing outgoing) in _outgoing.ToList())
         {
-            // Any state other than Idle, Error included, starts the fade, so a file that cannot
+            // Any state other than Loading, Failed included, starts the fade, so a file that cannot
             // play does not hold the old content indefinitely.
             if (!outgoing.Transition.HasStarted)
             {
                 // Uden afspilning er det andet motiv parat det øjeblik det får fil. En video kan til gengæld
                 // være endnu tom – den skal vise sit første billede inden den nye fil begynder at vokse ind.
-                if (!_players.TryGetValue(surfaceId, out VideoPlayer? pending) || pending.State != FrameSourceState.Idle)
+                if (!_players.TryGetValue(surfaceId, out VideoPlayer? pending) || pending.State != FrameSourceState.Loading)
                     outgoing.Transition.Start();
                 // A fade is checked for completion on the next tick at the earliest.
                 continue;

@@ -329,6 +329,6 @@ public sealed class VideoPlayer : IFrameSource, IDisposable
 
         Volatile.Write(ref _position, time);
         _hardware = decoder.IsHardwareAccelerated;
-        _state = FrameSourceState.Playing;
+        _state = FrameSourceState.Ready;
     }
 }

@@ -43,8 +43,8 @@ public sealed record SceneSettings
         FadeSeconds = double.IsFinite(FadeSeconds) ? Math.Clamp(FadeSeconds, 0, MaxFadeSeconds) : 0.5,
         // A value outside the enum has no way of playing, and would silently do the other thing while
         // the project file said something else.
-        Order = Enum.IsDefined(Order) ? Order : SceneOrder.InOrder,
-        Advance = Enum.IsDefined(Advance) ? Advance : SceneAdvance.WhenMediaEnds,
+        Order = Enum.IsDefined(Order) ? Order : SceneOrder.Sequential,
+        Advance = Enum.IsDefined(Advance) ? Advance : SceneAdvance.WhenFinished,
         Seconds = double.IsFinite(Seconds) ? Math.Clamp(Seconds, MinSeconds, MaxSeconds) : Default.Seconds,
     };
 }

@@ -24,7 +24,7 @@ public sealed class SceneSequencer
         if (scenes.Count == 0) return null;
         if (scenes.Count == 1) return scenes[0];
 
-        if (order == SceneOrder.InOrder)
+        if (order == SceneOrder.Sequential)
         {
             // A current id that is null or no longer in the list gives -1, so playback starts at
             // the first scene; from the last of 3 scenes, (2 + 1) % 3 wraps to 0.
