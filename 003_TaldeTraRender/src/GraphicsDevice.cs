@@ -32,7 +32,7 @@ public sealed class GraphicsDevice : IDisposable
         if (!forceSoftware)
         {
             var hardware = D3D11.D3D11CreateDevice(null, DriverType.Hardware,
-                DeviceCreationFlags.BgraSupport, levels, out var device, out var context);
+                DeviceCreationFlags.BgraSupport, levels, out ID3D11Device? device, out ID3D11DeviceContext? context);
             // A failed hardware attempt is not thrown. Execution falls through to the software
             // device instead.
             if (hardware.Success && device is not null && context is not null)
@@ -42,7 +42,7 @@ public sealed class GraphicsDevice : IDisposable
         // CheckError throws if the software device also fails, so the null-forgiving operators
         // below only run after success.
         D3D11.D3D11CreateDevice(null, DriverType.Warp, DeviceCreationFlags.BgraSupport,
-            levels, out var fallback, out var fallbackContext).CheckError();
+            levels, out ID3D11Device? fallback, out ID3D11DeviceContext? fallbackContext).CheckError();
         return new GraphicsDevice(fallback!, fallbackContext!, isSoftware: true);
     }
 

@@ -20,7 +20,7 @@ public sealed class OutputWindow : IDisposable
     private Thread? _thread;
     private volatile bool _stopRequested;
 
-    private volatile OutputState _state = OutputState.WaitingForMonitor;
+    private volatile OutputState _state = OutputState.Stopped;
     public OutputState State => _state;
 
     private volatile SceneSnapshot _scene = SceneSnapshot.Empty;

@@ -148,7 +148,7 @@ public sealed class SceneRenderer : IDisposable
         context.PSSetSampler(0, _sampler);
 
         // The output grid is drawn before the surfaces, so surfaces blend on top of it.
-        if (scene.TestPattern == TestPattern.Output)
+        if (scene.TestPattern == TestPattern.Grid)
         {
             Quad outputQuad = Quad.FromRect(0, 0, 1, 1);
             Constants constants = new() { SizePx = new Vector2(width, height), Mode = ModeOutputGrid, Contrast = 1f };

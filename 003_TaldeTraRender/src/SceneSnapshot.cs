@@ -20,7 +20,7 @@ public sealed record SceneSnapshot(
     /// <summary>
     /// The starting scene, with no surfaces and the test pattern off.
     /// </summary>
-    public static SceneSnapshot Empty { get; } = new([], TestPattern.Off);
+    public static SceneSnapshot Empty { get; } = new([], TestPattern.None);
 
     /// <param name="videoFor">
     /// A video source for the surface's video. The resolver knows
