@@ -241,7 +241,7 @@ public partial class MainWindow : Window
             RedoButton.IsEnabled = history.CanRedo;
             UndoButton.ToolTip = history.CanUndo ? $"Fortryd: {history.UndoName} (Ctrl+Z)" : "Intet at fortryde (Ctrl+Z)";
             RedoButton.ToolTip = history.CanRedo ? $"Gentag: {history.RedoName} (Ctrl+Y)" : "Intet at gentage (Ctrl+Y)";
-            GridToggle.IsChecked = _document.Project.Output.TestPattern == TestPattern.NumberedGrid;
+            GridToggle.IsChecked = _document.Project.Output.TestPattern == TestPattern.Grid;
 
             var surfaces = _document.Project.Surfaces;
             var rows = surfaces.Select((s, i) => new SurfaceRow(i + 1, s)).ToList();
@@ -460,9 +460,9 @@ public partial class MainWindow : Window
 
     private void OnToggleGrid(object sender, RoutedEventArgs e)
     {
-        _document.SetTestPattern(_document.Project.Output.TestPattern == TestPattern.NumberedGrid
-            ? TestPattern.Off
-            : TestPattern.NumberedGrid);
+        _document.SetTestPattern(_document.Project.Output.TestPattern == TestPattern.Grid
+            ? TestPattern.None
+            : TestPattern.Grid);
     }
 
     private void OnGridToggled(object sender, RoutedEventArgs e)
@@ -470,8 +470,8 @@ public partial class MainWindow : Window
         // RefreshUi sets IsChecked here. _updating keeps that from writing a new test pattern.
         if (_updating) return;
         _document.SetTestPattern(GridToggle.IsChecked == true
-            ? TestPattern.NumberedGrid
-            : TestPattern.Off);
+            ? TestPattern.Grid
+            : TestPattern.None);
     }
 
     private void OnSurfaceListSelection(object sender, SelectionChangedEventArgs e)
@@ -905,7 +905,7 @@ public partial class MainWindow : Window
 
     /// <summary>Med flere scener, der skifter når videoerne slutter, spilles hver video kun én gang.</summary>
     private bool PlayScenesOnce =>
-        _document.Project.Scenes.Count > 1 && _document.Project.SceneSettings.Advance == SceneAdvance.ByMedia;
+        _document.Project.Scenes.Count > 1 && _document.Project.SceneSettings.Advance == SceneAdvance.WhenFinished;
 
     /// <summary>
     /// Modal dialogs keep pumping messages, so the playback timer keeps firing. The flag holds
@@ -942,7 +942,7 @@ public partial class MainWindow : Window
         SceneAdvanceCombo.SelectedIndex = (int)settings.Advance;
         // Scenetiden gælder kun to skiftemåder – så står den væk når den ikke bruges
         SceneSecondsPanel.Visibility = settings.Advance == SceneAdvance.Manual ? Visibility.Collapsed : Visibility.Visible;
-        SceneSecondsLabel.Text = settings.Advance == SceneAdvance.Timed ? "Sekunder pr. scene" : "Sekunder for scener uden video";
+        SceneSecondsLabel.Text = settings.Advance == SceneAdvance.AfterSeconds ? "Sekunder pr. scene" : "Sekunder for scener uden video";
         SetBoxText(SceneSecondsBox, settings.Seconds);
         SetBoxText(FadeSecondsBox, settings.FadeSeconds);
         IndependentBox.IsChecked = settings.Independent;
@@ -989,7 +989,7 @@ public partial class MainWindow : Window
 
         // Timed mode, or by-media with no players at all, uses the seconds setting. Otherwise the
         // scene changes once every player has finished.
-        bool timeless = settings.Advance == SceneAdvance.Timed || !_playback.HasPlayers;
+        bool timeless = settings.Advance == SceneAdvance.AfterSeconds || !_playback.HasPlayers;
         if (timeless ? elapsed >= settings.Seconds : _playback.AllFinished)
         {
             var next = _sequencer.Next(project.Scenes, project.ActiveSceneId, settings.Order);
@@ -1012,7 +1012,7 @@ public partial class MainWindow : Window
             if (elapsed < 0.5) continue;
 
             var player = _playback.PlayerFor(surface);
-            bool timeless = settings.Advance == SceneAdvance.Timed || player is null;
+            bool timeless = settings.Advance == SceneAdvance.AfterSeconds || player is null;
             // A failed video counts as ended, so a broken file cannot hold its surface on one
             // scene.
             bool ended = player is not null && (player.HasEnded || player.State == FrameSourceState.Failed);
@@ -1285,12 +1285,12 @@ public partial class MainWindow : Window
         // Frames since the last measurement are divided by the real elapsed time, so 61 frames
         // over 1.02 s gives about 60. The difference is clamped at zero if the counter is lower
         // than last time, and the rate is zero unless the output is active.
-        _outputRate = _output.State == OutputState.Active ? Math.Max(0, frames - _rateFrames) / elapsed : 0;
+        _outputRate = _output.State == OutputState.Showing ? Math.Max(0, frames - _rateFrames) / elapsed : 0;
         _rateFrames = frames;
         _rateWatch.Restart();
 
         // Statuslinjen opdateres her, fordi UpdateOutputStatus kun kører, når outputtets tilstand skifter
-        if (_output.State == OutputState.Active)
+        if (_output.State == OutputState.Showing)
             OutputStatus.Text = $"Output vises  ·  {_outputRate:0} billeder/s";
     }
 
@@ -1525,7 +1525,7 @@ public partial class MainWindow : Window
     private void ToggleOutput()
     {
         // Any state but Off, including Searching, counts as running and is stopped.
-        if (_output.State != OutputState.Off)
+        if (_output.State != OutputState.Stopped)
         {
             _output.Stop();
             UpdateOutputStatus();
@@ -1567,7 +1567,7 @@ public partial class MainWindow : Window
     private void UpdateOutputStatus()
     {
         var state = _output.State;
-        bool on = state != OutputState.Off;
+        bool on = state != OutputState.Stopped;
         _settingOutputToggle = true;
         OutputToggle.IsChecked = on;
         _settingOutputToggle = false;
@@ -1575,9 +1575,9 @@ public partial class MainWindow : Window
         OutputToggleText.Text = on ? "Stop output" : "Start output";
         (OutputDot.Fill, OutputStatus.Text) = state switch
         {
-            OutputState.Active => ((System.Windows.Media.Brush)FindResource("VwGood"),
+            OutputState.Showing => ((System.Windows.Media.Brush)FindResource("VwGood"),
                 _outputRate > 0 ? $"Output vises  ·  {_outputRate:0} billeder/s" : "Output vises"),
-            OutputState.Searching => ((System.Windows.Media.Brush)FindResource("VwWarn"), "Venter på skærmen …"),
+            OutputState.WaitingForMonitor => ((System.Windows.Media.Brush)FindResource("VwWarn"), "Venter på skærmen …"),
             _ => ((System.Windows.Media.Brush)FindResource("VwOff"), "Output slukket"),
         };
     }
