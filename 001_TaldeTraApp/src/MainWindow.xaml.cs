@@ -1524,7 +1524,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ToggleOutput()
     {
-        // Any state but Off, including Searching, counts as running and is stopped.
+        // Any state but Stopped, including WaitingForMonitor, counts as running and is stopped.
         if (_output.State != OutputState.Stopped)
         {
             _output.Stop();
