@@ -66,8 +66,8 @@ internal static class Shader
         // 1 within half a width of a line every `spacing` pixels on either axis.
         float GridLines(float2 px, float spacing, float width)
         {
-            float2 distance = abs(px - spacing * round(px / spacing));
-            return (min(distance.x, distance.y) < width * 0.5) ? 1.0 : 0.0;
+            float2 away = abs(px - spacing * round(px / spacing));
+            return (min(away.x, away.y) < width * 0.5) ? 1.0 : 0.0;
         }
 
         // 1 within `width` pixels of the edge of an area of `size` pixels.
@@ -79,11 +79,11 @@ internal static class Shader
 
         bool Segment(uint digit, float2 p)
         {
-            uint lit = Segments[digit];
+            uint shown = Segments[digit];
             for (uint i = 0; i < 7; i++)
             {
                 float4 box = SegmentBoxes[i];
-                if ((lit & (1u << i)) != 0 && p.x >= box.x && p.x <= box.z && p.y >= box.y && p.y <= box.w)
+                if ((shown & (1u << i)) != 0 && p.x >= box.x && p.x <= box.z && p.y >= box.y && p.y <= box.w)
                     return true;
             }
             return false;
