@@ -69,25 +69,27 @@ internal sealed class TextureCache : IDisposable
     /// <summary>A new B8G8R8A8 texture of these pixels; the caller owns the view.</summary>
     public unsafe ID3D11ShaderResourceView CreateTexture(byte[] pixels, int width, int height, int stride)
     {
-        var description = new Texture2DDescription
-        {
-            Width = (uint)width,
-            Height = (uint)height,
-            MipLevels = 1,
-            ArraySize = 1,
-            Format = Format.B8G8R8A8_UNorm,
-            SampleDescription = new SampleDescription(1, 0),
-            Usage = ResourceUsage.Default,
-            BindFlags = BindFlags.ShaderResource
-        };
         // The view holds its own reference to the texture.
-        using var texture = _graphics.Device.CreateTexture2D(description);
+        using var texture = _graphics.Device.CreateTexture2D(Bgra(width, height));
         fixed (byte* source = pixels)
         {
             _graphics.Context.UpdateSubresource(texture, 0, null, (IntPtr)source, (uint)stride, 0);
         }
         return _graphics.Device.CreateShaderResourceView(texture);
     }
+
+    /// <summary>A B8G8R8A8 texture that shaders read and UpdateSubresource fills.</summary>
+    public static Texture2DDescription Bgra(int width, int height) => new()
+    {
+        Width = (uint)width,
+        Height = (uint)height,
+        MipLevels = 1,
+        ArraySize = 1,
+        Format = Format.B8G8R8A8_UNorm,
+        SampleDescription = new SampleDescription(1, 0),
+        Usage = ResourceUsage.Default,
+        BindFlags = BindFlags.ShaderResource
+    };
 
     /// <summary>Disposes the textures no Get asked for since the last EndFrame.</summary>
     public void EndFrame()

@@ -1,5 +1,4 @@
 using Vortice.Direct3D11;
-using Vortice.DXGI;
 using TaldeTra.Core.Playback;
 
 namespace TaldeTra.Render;
@@ -46,17 +45,7 @@ internal sealed class VideoTextureCache : IDisposable
         if (entry.Texture is null || entry.Width != width || entry.Height != height)
         {
             entry.Release();
-            entry.Texture = _graphics.Device.CreateTexture2D(new Texture2DDescription
-            {
-                Width = (uint)width,
-                Height = (uint)height,
-                MipLevels = 1,
-                ArraySize = 1,
-                Format = Format.B8G8R8A8_UNorm,
-                SampleDescription = new SampleDescription(1, 0),
-                Usage = ResourceUsage.Default,
-                BindFlags = BindFlags.ShaderResource
-            });
+            entry.Texture = _graphics.Device.CreateTexture2D(TextureCache.Bgra(width, height));
             entry.View = _graphics.Device.CreateShaderResourceView(entry.Texture);
             entry.Width = width;
             entry.Height = height;
