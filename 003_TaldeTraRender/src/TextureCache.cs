@@ -60,7 +60,7 @@ internal sealed class TextureCache : IDisposable
             return CreateTexture(pixels, width, height, stride);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or NotSupportedException
-            or ArgumentException or InvalidOperationException or ExternalException or SharpGen.Runtime.SharpGenException)
+            or FormatException or ArgumentException or InvalidOperationException or ExternalException or SharpGen.Runtime.SharpGenException)
         {
             return null;
         }
