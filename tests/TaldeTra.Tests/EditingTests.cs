@@ -149,6 +149,14 @@ public class EditingTests
         _document.History.Redo();
         Assert.Equal("b.png", second.Media[surface.Id]);
         Assert.Null(surface.MediaPath);
+
+        // A file that is only shown is still stored in the scene when it is chosen.
+        _document.ShowMedia(surface, "a.png");
+        _document.SetMedia(surface, "a.png");
+        Assert.Equal("a.png", first.Media[surface.Id]);
+        _document.History.Undo();
+        Assert.Null(first.Media[surface.Id]);
+        Assert.Null(surface.MediaPath);
     }
 
     [Fact]

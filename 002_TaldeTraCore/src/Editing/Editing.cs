@@ -349,14 +349,15 @@ public sealed class ProjectDocument
     /// <summary>Vælger hvilket medie et surface viser i den aktive scene.</summary>
     public void SetMedia(Surface surface, string? path)
     {
-        if (surface.MediaPath == path)
-        {
-            return;
-        }
         // The scene is fixed when the edit is made, so undo and redo write to it even after
         // another scene becomes active.
         Scene? scene = ActiveScene;
-        string? before = surface.MediaPath;
+        // The scene's own choice, not what ShowMedia may be showing on the surface.
+        string? before = scene is null ? surface.MediaPath : scene.Media.GetValueOrDefault(surface.Id);
+        if (before == path)
+        {
+            return;
+        }
         History.Execute(new Edit("Skift medie", () => PutMedia(scene, surface, path), () => PutMedia(scene, surface, before)));
     }
 
