@@ -439,7 +439,7 @@ public sealed class ProjectDocument
     /// </summary>
     public Scene AddScene()
     {
-        Scene scene = new() { Name = NextSceneName(0) };
+        Scene scene = new() { Name = NextSceneName([]) };
         foreach (Surface surface in Project.Surfaces)
         {
             // This is a snapshot taken at call time. Redo re-adds the same scene object with the
@@ -471,9 +471,9 @@ public sealed class ProjectDocument
         // For example, 5 files on 2 visible surfaces give 3 scenes: (1,2), (3,4) and (5, empty).
         for (int start = 0; start < files.Count; start += surfaces.Count)
         {
-            // The planned scenes are not in the project yet, so their count is passed on to move
-            // the name forward.
-            Scene scene = new() { Name = NextSceneName(scenes.Count) };
+            // The planned scenes are not in the project yet, so they are passed on to move the
+            // name forward and keep it apart from theirs.
+            Scene scene = new() { Name = NextSceneName(scenes) };
             for (int i = 0; i < surfaces.Count; i++)
             {
                 // Hidden surfaces get no entry, so activating such a scene clears their media.
@@ -564,14 +564,14 @@ public sealed class ProjectDocument
         History.Execute(Edit.Set(name, (SceneSettings v) => Project.SceneSettings = v, Project.SceneSettings, settings));
     }
 
-    private string NextSceneName(int alreadyPlanned)
+    private string NextSceneName(IReadOnlyList<Scene> alreadyPlanned)
     {
         // Første ledige nummer efter de eksisterende scener og dem der allerede er planlagt.
-        int n = Project.Scenes.Count + alreadyPlanned + 1;
+        int n = Project.Scenes.Count + alreadyPlanned.Count + 1;
         while (true)
         {
             string name = $"Scene {n}";
-            if (Project.Scenes.All(s => s.Name != name))
+            if (Project.Scenes.Concat(alreadyPlanned).All(s => s.Name != name))
             {
                 return name;
             }
