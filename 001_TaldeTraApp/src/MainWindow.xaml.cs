@@ -317,8 +317,14 @@ public partial class MainWindow : Window
         // Formats with at most one decimal in the current culture. The commit handlers accept
         // comma or dot back.
         if (!box.IsKeyboardFocused)
-            box.Text = value.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture);
+            box.Text = BoxText(value);
     }
+
+    /// <summary>
+    /// The rounded text a box shows for a value. A commit handler that still finds it there leaves
+    /// the value alone, so passing through a box changes nothing.
+    /// </summary>
+    private static string BoxText(double value) => value.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture);
 
     private void RenderPreview()
     {
@@ -437,6 +443,9 @@ public partial class MainWindow : Window
         var dialog = new Microsoft.Win32.OpenFileDialog { Filter = ProjectFilter };
         if (dialog.ShowDialog(this) == true)
             OpenProject(dialog.FileName);
+        // "Nej" may have deleted the backup of edits that are still open, when the dialog is
+        // cancelled or the file can't be read, so the next tick writes it again.
+        _autosavedVersion = -1;
     }
 
     private void OnSave(object sender, RoutedEventArgs e) => Save();
@@ -592,6 +601,7 @@ public partial class MainWindow : Window
             return;
         var output = Editor.OutputPixels;
         var current = surface.Corners[corner];
+        if (box.Text == BoxText(axis == 0 ? current.X * output.Width : current.Y * output.Height)) return;
 
         // Comma or dot is accepted as the decimal mark, so "480,5" becomes 480.5. Unparsable,
         // infinite or NaN input puts the shown value back instead of moving the corner.
@@ -952,7 +962,7 @@ public partial class MainWindow : Window
 
     private void OnFadeSecondsCommit(object sender, RoutedEventArgs e)
     {
-        if (_updating) return;
+        if (_updating || FadeSecondsBox.Text == BoxText(_document.Project.SceneSettings.FadeSeconds)) return;
         if (double.TryParse(FadeSecondsBox.Text.Trim().Replace(',', '.'),
                 System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double seconds)
             && double.IsFinite(seconds))
@@ -1141,7 +1151,7 @@ public partial class MainWindow : Window
 
     private void OnSceneSecondsCommit(object sender, RoutedEventArgs e)
     {
-        if (_updating) return;
+        if (_updating || SceneSecondsBox.Text == BoxText(_document.Project.SceneSettings.Seconds)) return;
         if (double.TryParse(SceneSecondsBox.Text.Trim().Replace(',', '.'),
                 System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out double seconds)
@@ -1335,7 +1345,7 @@ public partial class MainWindow : Window
 
     private void OnStartCommit(object sender, RoutedEventArgs e)
     {
-        if (_updating || Editor.Selected is not { } surface) return;
+        if (_updating || Editor.Selected is not { } surface || StartBox.Text == BoxText(surface.Playback.StartSeconds)) return;
         if (double.TryParse(StartBox.Text.Trim().Replace(',', '.'),
                 System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out double seconds)
